@@ -1,0 +1,82 @@
+using AutoMate.Plugins.Ftp.Actions;
+using AutoMate.Plugins.Ftp.Activities.Ftp;
+using AutoMate.Plugins.Ftp.Binders.Ftp;
+using AutoMate.Plugins.Ftp.Core;
+using AutoMate.Plugins.Runtime;
+using AutoMate.Resources.Plugins.Ftp;
+using AutoMate.Utilities.v10.FileSystem;
+using System;
+
+namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
+{
+    /// <summary>
+    /// The runtime object for the Ftp Create Folder activity.
+    /// </summary>
+    [ActivityRuntime(Executes = typeof(CreateFolderActivity))]
+    public class CreateFolderRuntime : FtpRuntime
+    {
+        #region Methods
+
+        /// <summary>
+        /// Executes the Folder Create tasks.
+        /// </summary>
+        /// <param name="args">The arguments passed into the ExecuteStep method.</param>
+        protected override void ExecuteStep(ExecuteArgs args)
+        {
+            //Grabbing the binder object for Ftp Create Folder.
+            CreateFolderBinder binder = (CreateFolderBinder)args.Binder;
+
+            //Grabing the session key so we can grab the session data in the local task storage of the Action
+            string sessionKey = args.SessionName;
+
+            //Creating a Ftp Base object so that we can reference our current session
+            FtpBase fb = null;
+
+            try
+            {
+                //Grabbing the current active session
+                fb = Action.Sessions[sessionKey] as FtpBase;
+                fb.Server.LogOptions.LogCommunication = string.Empty;
+
+                Progress = 30;
+
+                string remoteFolder = binder.RRemoteFolder;
+
+                if (!remoteFolder.Equals(System.IO.Path.AltDirectorySeparatorChar.ToString()))
+                {
+                    remoteFolder = remoteFolder.TrimEnd(System.IO.Path.AltDirectorySeparatorChar);
+                    remoteFolder = this.Utilities.GetProperFtpPath(fb, remoteFolder);
+                }
+
+                Log(R.ActivityRunningFtpCreateFolder, remoteFolder);
+
+                Progress = 60;
+
+                //Here is the magic.
+                fb.CreateFolder(remoteFolder);
+
+                Progress = 90;
+            }
+            catch (AutoMateException amex)
+            {
+                throw amex;
+            }
+            catch (Exception ex)
+            {
+                String msg = ex.Message;
+                if (ex.InnerException != null)
+                {
+                    msg = ex.InnerException.Message;
+                }
+
+                throw new ActivityException(FtpErrors.CreateFolderFailed, R.ErrorFtpFailed_f, msg);
+            }
+            finally
+            {
+                if (fb != null) WriteLog(fb.Server.LogOptions);
+            }
+        }
+
+        #endregion
+    }
+}
