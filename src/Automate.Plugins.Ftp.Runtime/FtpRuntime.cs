@@ -420,6 +420,26 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
         }
 
         /// <summary>
+        /// Gives the named session when the task has it open, else a new connection from the binder's own settings.
+        /// </summary>
+        protected FtpBase GetFtpServerSession(SessionBinder binder, string sessionName, out string host, out bool isNewConnection)
+        {
+            isNewConnection = string.IsNullOrEmpty(sessionName) || !Action.Sessions.ContainsKey(sessionName);
+            var ftp = isNewConnection ? GetFtpBase(GetFtpServer(binder)) : (FtpBase)Action.Sessions[sessionName];
+            ftp.Server.LogOptions.LogCommunication = string.Empty;
+            host = ftp.Server.Host;
+            return ftp;
+        }
+
+        /// <summary>
+        /// Logs off a connection that the step opened itself; a session stays open.
+        /// </summary>
+        protected void ReleaseFtpSession(FtpBase ftp, bool isNewConnection)
+        {
+            if (isNewConnection) ftp.Logoff();
+        }
+
+        /// <summary>
         /// Create a new FTP server.
         /// </summary>
         protected ServerConstruct GetFtpServer(LogonBinder binder)

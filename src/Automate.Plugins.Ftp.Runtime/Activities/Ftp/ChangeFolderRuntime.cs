@@ -42,7 +42,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
                 string remoteFolder = binder.RRemoteFolder;
 
                 if (fb.Server.IsSftp)
-                    remoteFolder = this.Utilities.GetFtpFolderPath(fb, remoteFolder);
+                    remoteFolder = Utilities.GetFtpFolderPath(fb, remoteFolder);
 
                 Log(R.ActivityRunningFtpChangeFolder, remoteFolder);
 

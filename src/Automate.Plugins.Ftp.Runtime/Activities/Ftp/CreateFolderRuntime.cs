@@ -4,7 +4,6 @@ using AutoMate.Plugins.Ftp.Binders.Ftp;
 using AutoMate.Plugins.Ftp.Core;
 using AutoMate.Plugins.Runtime;
 using AutoMate.Resources.Plugins.Ftp;
-using AutoMate.Utilities.v10.FileSystem;
 using System;
 
 namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
@@ -45,7 +44,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
                 if (!remoteFolder.Equals(System.IO.Path.AltDirectorySeparatorChar.ToString()))
                 {
                     remoteFolder = remoteFolder.TrimEnd(System.IO.Path.AltDirectorySeparatorChar);
-                    remoteFolder = this.Utilities.GetProperFtpPath(fb, remoteFolder);
+                    remoteFolder = Utilities.GetProperFtpPath(fb, remoteFolder);
                 }
 
                 Log(R.ActivityRunningFtpCreateFolder, remoteFolder);

@@ -5,7 +5,6 @@ using AutoMate.Plugins.Ftp.Constructs;
 using AutoMate.Plugins.Ftp.Core;
 using AutoMate.Plugins.Runtime;
 using AutoMate.Resources.Plugins.Ftp;
-using AutoMate.Utilities.v10.FileSystem;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -43,7 +42,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 
                 //Grabbing the file string (path)
                 string remoteFiles = binder.RRemoteFiles;
-                remoteFiles = this.Utilities.GetFtpInputFilePath(fb, remoteFiles);
+                remoteFiles = Utilities.GetFtpInputFilePath(fb, remoteFiles);
 
                 //Building the filter
                 FilterConstruct fc = new FilterConstruct();

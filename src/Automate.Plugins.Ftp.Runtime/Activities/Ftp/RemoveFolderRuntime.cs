@@ -6,7 +6,7 @@ using AutoMate.Plugins.Ftp.Core;
 using AutoMate.Plugins.Runtime;
 using AutoMate.Resources.Plugins.Ftp;
 using AutoMate.Utilities.v10.Filter;
-using AutoMate.Utilities.v10.FileSystem;
+using FilterConstruct = AutoMate.Plugins.Ftp.Constructs.FilterConstruct;
 using System;
 using System.Collections.Generic;
 

@@ -41,11 +41,11 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 
                 //Grabbing the old file (path)
                 string oldFile = binder.RRemoteFiles;
-                oldFile = this.Utilities.GetFtpInputFilePath(fb, oldFile);
+                oldFile = Utilities.GetFtpInputFilePath(fb, oldFile);
 
                 //Grabbing the new file (path)
                 string newFile = binder.RNewName;
-                newFile = this.Utilities.GetProperFtpPath(fb, newFile);
+                newFile = Utilities.GetProperFtpPath(fb, newFile);
 
                 //Building the filter
                 FilterConstruct fc = new FilterConstruct();

@@ -510,7 +510,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
                 }
                 else if (command == FtpCommand.SetConnectionToPrivate)
                 {
-                    if (session.Server.ConnectionType == ConnectionType.Explicit || session.Server.ConnectionType == ConnectionType.Implicit)
+                    if (session.Server.ConnectionType == ConnectionType.FTPS_ExplicitSSL || session.Server.ConnectionType == ConnectionType.FTPS_ImplicitSSL)
                     {
                         session.SetCCC();
                     }

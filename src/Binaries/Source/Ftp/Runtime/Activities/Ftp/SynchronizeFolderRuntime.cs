@@ -8,7 +8,6 @@ using AutoMate.Plugins.Ftp.Core;
 using AutoMate.Plugins.Ftp.Actions;
 using AutoMate.Plugins.Ftp.Binders.Ftp;
 using AutoMate.Plugins.Types;
-using AutoMate.Plugins.Validators;
 using AutoMate.Plugins.Ftp.Constructs;
 using AutoMate.Utilities.v10.Checksum;
 
@@ -219,7 +218,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 							}
 							else
 							{
-								constructfile.OutputFileName = AutoMate.Plugins.Ftp.Runtime.Activities.Ftp.Utilities.GenerateOutputFileNameForDownload(filterRemote, constructfile.FullName, filterlocal, true);
+								constructfile.OutputFileName = AutoMate.Plugins.Ftp.Runtime.Utilities.GenerateOutputFileNameForDownload(filterRemote, constructfile.FullName, filterlocal, true);
 								Log(AutoMate.Resources.Plugins.Ftp.R.ActivityRunningFtpDownload, new object[] { constructfile.FullName, constructfile.OutputFileName });
 								// get the hash value in case the activity specifies
 								string remoteChecksum = string.Empty;
@@ -341,7 +340,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 							}
 							else
 							{
-								remotefile.OutputFileName = AutoMate.Plugins.Ftp.Runtime.Activities.Ftp.Utilities.GenerateOutputFileNameForUpload(replacelocal, remotefile.FullName, replaceremote, true, ftp);
+								remotefile.OutputFileName = AutoMate.Plugins.Ftp.Runtime.Utilities.GenerateOutputFileNameForUpload(replacelocal, remotefile.FullName, replaceremote, true, ftp);
 								Log(AutoMate.Resources.Plugins.Ftp.R.ActivityRunningFtpUpload, new object[] { remotefile.FullName, remotefile.OutputFileName });
 								// get file size and ModifiedDateTime
 								FileInfo fileInfo = new System.IO.FileInfo(remotefile.FullName);
