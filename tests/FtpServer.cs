@@ -110,6 +110,8 @@ namespace AutoMate.Plugins.Ftp.Tests
                 File.WriteAllText(path, "content of " + name);
                 File.SetUnixFileMode(path, (UnixFileMode)0x1B6);
             }
+            foreach (var sub in Directory.GetDirectories(folder, "*", SearchOption.AllDirectories))
+                File.SetUnixFileMode(sub, (UnixFileMode)0x1FF);
             return folder;
         }
 

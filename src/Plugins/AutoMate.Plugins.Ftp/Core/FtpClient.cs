@@ -281,8 +281,12 @@ namespace AutoMate.Plugins.Ftp.Core
         public override void UploadToAnotherServer(string sourceFile, string destinationFile, string mode, object destination)
         {
             SetMode(mode);
-            if (client.TransferFile(sourceFile, (FluentClient)destination, destinationFile, true, FtpRemoteExists.Overwrite) == FtpStatus.Failed)
+            var target = (FluentClient)destination;
+            if (client.TransferFile(sourceFile, target, destinationFile, true, FtpRemoteExists.Overwrite) == FtpStatus.Failed)
                 throw new FtpException("The FXP transfer of " + sourceFile + " failed.");
+            // FluentFTP ends an FXP transfer with a NOOP on both connections and leaves the replies unread.
+            client.GetReply();
+            target.GetReply();
         }
 
         private void SetMode(string mode)

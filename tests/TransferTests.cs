@@ -1,0 +1,146 @@
+using System.IO;
+using System.Linq;
+using AutoMate.Plugins.Ftp.Actions;
+using AutoMate.Plugins.Ftp.Activities.Ftp;
+using AutoMate.Plugins.Ftp.Binders.Ftp;
+using AutoMate.Resources.Plugins.Ftp;
+using AutoMate.Utilities.v10.Checksum;
+using Xunit;
+
+namespace AutoMate.Plugins.Ftp.Tests
+{
+    public class TransferTests : TaskTest
+    {
+        public TransferTests(FtpServer server) : base(server)
+        {
+        }
+
+        [Theory]
+        [InlineData(ConnectionType.Ftp)]
+        [InlineData(ConnectionType.SFPT_OverSSH)]
+        public void UploadSendsTheFilesOfTheMasksOnASession(ConnectionType type)
+        {
+            Write(Local, "a.txt", "b.csv", "c.log");
+            Open(type);
+            Run<UploadActivity>(new UploadFileBinder { RLocalFiles = Local + "/*.txt|*.csv", RRemoteFiles = Remote + "/up/", Dataset = "uploads" });
+            Assert.Equal("content of a.txt", File.ReadAllText(OnServer(Remote + "/up/a.txt")));
+            Assert.True(File.Exists(OnServer(Remote + "/up/b.csv")));
+            Assert.False(File.Exists(OnServer(Remote + "/up/c.log")));
+            Assert.Equal(2, Runtime.Action.Datasets["uploads"].Rows.Count);
+        }
+
+        [Fact]
+        public void UploadOnItsOwnConnectionLogsOffAfterwards()
+        {
+            Write(Local, "a.txt");
+            var binder = new UploadFileBinder { RLocalFiles = Local + "/a.txt", RRemoteFiles = Remote + "/" };
+            var logon = Logon();
+            foreach (var property in typeof(SessionBinder).GetProperties()) property.SetValue(binder, property.GetValue(logon));
+            Run<UploadActivity>(binder, null);
+            Assert.True(File.Exists(OnServer(Remote + "/a.txt")));
+            Assert.Empty(Runtime.Action.Sessions);
+        }
+
+        [Theory]
+        [InlineData(ConnectionType.Ftp)]
+        [InlineData(ConnectionType.SFPT_OverSSH)]
+        public void DownloadFetchesTheFilesOfTheMaskIntoTheLocalFolder(ConnectionType type)
+        {
+            Write(OnServer(Remote), "a.txt", "b.txt", "c.dat");
+            Open(type);
+            Run<DownloadActivity>(new DownloadFileBinder { RRemoteFiles = Remote + "/*.txt", RLocalFiles = Local + "/down/", PreserveDateTime = true });
+            Assert.Equal(new[] { "a.txt", "b.txt" }, Directory.GetFiles(Local + "/down").Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal("content of b.txt", File.ReadAllText(Local + "/down/b.txt"));
+            Assert.Equal(File.GetLastWriteTimeUtc(OnServer(Remote + "/a.txt")).AddTicks(-File.GetLastWriteTimeUtc(OnServer(Remote + "/a.txt")).Ticks % 10000000),
+                File.GetLastWriteTimeUtc(Local + "/down/a.txt"));
+        }
+
+        [Fact]
+        public void DownloadFromAFolderThatIsNotThereCannotDetermineTheLocation()
+        {
+            Open();
+            var error = Fails(() => Run<DownloadActivity>(new DownloadFileBinder { RRemoteFiles = Remote + "/missing/*.txt", RLocalFiles = Local + "/" }));
+            Assert.Equal(R.ErrorCouldNotDetermineLocation, error.Message);
+        }
+
+        [Fact]
+        public void DownloadKeepsALocalFileThatIsAlreadyThereWhenAskedTo()
+        {
+            Write(OnServer(Remote), "a.txt");
+            File.WriteAllText(Local + "/a.txt", "mine");
+            Open();
+            var binder = new DownloadFileBinder { RRemoteFiles = Remote + "/a.txt", RLocalFiles = Local + "/", TransferOption = TransferOptions.ErrorIfExist };
+            Assert.Equal(FtpErrors.ExistingFile, Fails(() => Run<DownloadActivity>(binder)).Error);
+            Assert.Equal("mine", File.ReadAllText(Local + "/a.txt"));
+        }
+
+        [Theory]
+        [InlineData(ChecksumTypes.CRC)]
+        [InlineData(ChecksumTypes.MD5)]
+        [InlineData(ChecksumTypes.SHA1)]
+        public void AValidatedUploadComparesTheServersHashWithTheLocalOne(ChecksumTypes checksum)
+        {
+            Write(Local, "a.txt");
+            Open();
+            Run<UploadActivity>(new UploadFileBinder { RLocalFiles = Local + "/a.txt", RRemoteFiles = Remote + "/", ValidateChecksum = true, ChecksumMode = checksum });
+            Assert.True(File.Exists(OnServer(Remote + "/a.txt")));
+        }
+
+        [Fact]
+        public void AResumedUploadOntoADifferentFileFailsItsChecksum()
+        {
+            Write(Local, "a.txt");
+            File.WriteAllText(Write(OnServer(Remote), "a.txt") + "/a.txt", "XXXX");
+            Open();
+            var binder = new UploadFileBinder
+            {
+                RLocalFiles = Local + "/a.txt", RRemoteFiles = Remote + "/", TransferOption = TransferOptions.ResumeDownload,
+                ValidateChecksum = true, ChecksumMode = ChecksumTypes.MD5
+            };
+            Assert.Equal(FtpErrors.ChecksumFailed, Fails(() => Run<UploadActivity>(binder)).Error);
+            Assert.Equal("XXXXent of a.txt", File.ReadAllText(OnServer(Remote + "/a.txt")));
+        }
+
+        [Theory]
+        [InlineData(ConnectionType.Ftp)]
+        [InlineData(ConnectionType.SFPT_OverSSH)]
+        public void SynchronizeUploadCopiesTheLocalTreeToTheServer(ConnectionType type)
+        {
+            Write(Local, "a.txt", "sub/b.txt");
+            Open(type);
+            Run<SynchronizeFolderActivity>(new SynchronizeFolderBinder { RLocalFolder = Local, RRemoteFolder = Remote, IncludeSubFolders = true });
+            Assert.Equal("content of sub/b.txt", File.ReadAllText(OnServer(Remote + "/sub/b.txt")));
+            Assert.True(File.Exists(OnServer(Remote + "/a.txt")));
+        }
+
+        [Fact]
+        public void SynchronizeDownloadCopiesTheRemoteTreeAndIgnoresFilesAlreadyThere()
+        {
+            Write(OnServer(Remote), "a.txt", "sub/b.txt");
+            File.WriteAllText(Local + "/a.txt", "mine");
+            Open();
+            Run<SynchronizeFolderActivity>(new SynchronizeFolderBinder
+            {
+                RLocalFolder = Local, RRemoteFolder = Remote, IncludeSubFolders = true,
+                SynchronizationDirection = SynchronizationDirection.Download, UniSyncOverwrite = UniSyncOverwrite.Ignore
+            });
+            Assert.Equal("content of sub/b.txt", File.ReadAllText(Local + "/sub/b.txt"));
+            Assert.Equal("mine", File.ReadAllText(Local + "/a.txt"));
+        }
+
+        [Fact]
+        public void FxpCopiesFilesFromOneSessionsServerToAnothersWithValidatedChecksums()
+        {
+            Write(OnServer(Remote), "a.txt", "b.txt");
+            Open(ConnectionType.Ftp, "source");
+            Open(ConnectionType.Ftp, "target");
+            Run<FxpActivity>(new FxpBinder
+            {
+                RDestinationSession = "target", RSourceServerFiles = Remote + "/*.txt", RDestServerFiles = Remote + "/copy/",
+                ValidateChecksum = true, ChecksumMode = ChecksumTypes.SHA1, Dataset = "fxp"
+            }, "source");
+            Assert.Equal("content of b.txt", File.ReadAllText(OnServer(Remote + "/copy/b.txt")));
+            Assert.All(Runtime.Action.Datasets["fxp"].Rows, row => Assert.Equal(true, row[4]));
+        }
+    }
+}
