@@ -48,16 +48,17 @@ namespace AutoMate.Utilities.v10.Filter
             masks.AddRange(parts.Skip(1));
             if (string.IsNullOrEmpty(folder)) folder = Environment.CurrentDirectory;
             var result = new List<string>();
-            if (Directory.Exists(folder)) List(new DirectoryInfo(folder), masks, filter, result);
+            if (Directory.Exists(folder)) List(folder, masks, filter, result);
             return result;
         }
 
-        private void List(DirectoryInfo folder, List<string> masks, FilterConstruct filter, List<string> result)
+        /// <summary>Lists a folder; the paths start with the folder as the source names it.</summary>
+        private void List(string folder, List<string> masks, FilterConstruct filter, List<string> result)
         {
             FileSystemInfo[] entries;
             try
             {
-                entries = folder.GetFileSystemInfos().OrderBy(e => e.Name, StringComparer.Ordinal).ToArray();
+                entries = new DirectoryInfo(folder).GetFileSystemInfos().OrderBy(e => e.Name, StringComparer.Ordinal).ToArray();
             }
             catch (Exception) when (!StopExecution)
             {
@@ -70,8 +71,8 @@ namespace AutoMate.Utilities.v10.Filter
                 var wanted = filter.OnlyFolders ? isFolder : filter.BothFileandFolder || !isFolder;
                 if (IsExcluded(entry.Name, filter)) continue;
                 if (wanted && masks.Any(m => !CheckExcludeMask(entry.Name, m, filter.MatchCase)) && Passes(entry, filter))
-                    result.Add(entry.FullName);
-                if (isFolder && filter.SubFolder) List((DirectoryInfo)entry, masks, filter, result);
+                    result.Add(Path.Combine(folder, entry.Name));
+                if (isFolder && filter.SubFolder) List(Path.Combine(folder, entry.Name), masks, filter, result);
             }
         }
 
