@@ -211,7 +211,7 @@ namespace AutoMate.Plugins.Runtime
         /// <summary>The file of SFTP host keys that the user has accepted.</summary>
         public static string GetSftpHostKeyFilePath()
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
                 "AutoMate", "SftpHostKeys.txt");
         }
     }

@@ -20,7 +20,7 @@ namespace AutoMate.Plugins.Ftp.Tests
         {
             Folder = Path.Combine(Path.GetTempPath(), "ftp-plugin-tests-" + Guid.NewGuid().ToString("N"));
             // The known SFTP host keys of InfoManager live under the application-data folder: one of the tests' own.
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Folder, "config")).FullName);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
             Script("start");
         }
 

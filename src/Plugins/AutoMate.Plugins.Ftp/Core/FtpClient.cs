@@ -217,8 +217,7 @@ namespace AutoMate.Plugins.Ftp.Core
 
         public override string GetFileChecksum(string path, string type)
         {
-            FtpHashAlgorithm algorithm;
-            if (!Enum.TryParse(type == "CRC" ? "CRC" : type, true, out algorithm)) return string.Empty;
+            if (!Enum.TryParse(type, true, out FtpHashAlgorithm algorithm)) return string.Empty;
             try
             {
                 var hash = client.GetChecksum(path, algorithm);
