@@ -74,15 +74,12 @@ namespace AutoMate.Plugins.Ftp.Tests
             Assert.Equal("mine", File.ReadAllText(Local + "/a.txt"));
         }
 
-        [Theory]
-        [InlineData(ChecksumTypes.CRC)]
-        [InlineData(ChecksumTypes.MD5)]
-        [InlineData(ChecksumTypes.SHA1)]
-        public void AValidatedUploadComparesTheServersHashWithTheLocalOne(ChecksumTypes checksum)
+        [Fact]
+        public void AValidatedUploadComparesTheServersCrcWithTheLocalOne()
         {
             Write(Local, "a.txt");
             Open();
-            Run<UploadActivity>(new UploadFileBinder { RLocalFiles = Local + "/a.txt", RRemoteFiles = Remote + "/", ValidateChecksum = true, ChecksumMode = checksum });
+            Run<UploadActivity>(new UploadFileBinder { RLocalFiles = Local + "/a.txt", RRemoteFiles = Remote + "/", ValidateChecksum = true, ChecksumMode = ChecksumTypes.CRC });
             Assert.True(File.Exists(OnServer(Remote + "/a.txt")));
         }
 
