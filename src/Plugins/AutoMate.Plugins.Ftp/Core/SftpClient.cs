@@ -138,8 +138,9 @@ namespace AutoMate.Plugins.Ftp.Core
 
         public override void BaseCreateFolder(string path)
         {
-            AppendLog("MKDIR " + Resolve(path));
-            client.CreateDirectory(Resolve(path));
+            var folder = Resolve(path);
+            AppendLog("MKDIR " + folder);
+            client.CreateDirectory(folder);
         }
 
         public override void RemoveFolder(string path)
@@ -154,24 +155,39 @@ namespace AutoMate.Plugins.Ftp.Core
 
         public override void BaseRemoveFolder(string path)
         {
-            AppendLog("RMDIR " + Resolve(path));
-            client.DeleteDirectory(Resolve(path));
+            var folder = Resolve(path);
+            AppendLog("RMDIR " + folder);
+            client.DeleteDirectory(folder);
         }
 
         public override void Rename(string oldPath, string newPath)
         {
-            AppendLog("RENAME " + Resolve(oldPath) + " " + Resolve(newPath));
-            client.RenameFile(Resolve(oldPath), Resolve(newPath));
+            string from = Resolve(oldPath), to = Resolve(newPath);
+            AppendLog("RENAME " + from + " " + to);
+            client.RenameFile(from, to);
         }
 
         public override bool FileExist(string path)
         {
-            return client.Exists(Resolve(path)) && !client.GetAttributes(Resolve(path)).IsDirectory;
+            return Exists(path, false);
         }
 
         public override bool DirExist(string path)
         {
-            return client.Exists(Resolve(path)) && client.GetAttributes(Resolve(path)).IsDirectory;
+            return Exists(path, true);
+        }
+
+        /// <summary>True when the path is there and is a folder (or a file, when not asked for a folder).</summary>
+        private bool Exists(string path, bool folder)
+        {
+            try
+            {
+                return client.GetAttributes(Resolve(path)).IsDirectory == folder;
+            }
+            catch (SftpPathNotFoundException)
+            {
+                return false;
+            }
         }
 
         public override FileConstruct GetRemoteFileInfo(string path)
@@ -192,14 +208,16 @@ namespace AutoMate.Plugins.Ftp.Core
 
         protected override void DeleteFile(string path)
         {
-            AppendLog("RM " + Resolve(path));
-            client.DeleteFile(Resolve(path));
+            var file = Resolve(path);
+            AppendLog("RM " + file);
+            client.DeleteFile(file);
         }
 
         protected override List<FileConstruct> ListFolder(string folder)
         {
-            AppendLog("LS " + Resolve(folder));
-            return client.ListDirectory(Resolve(folder)).Where(f => f.Name != "." && f.Name != "..")
+            folder = Resolve(folder);
+            AppendLog("LS " + folder);
+            return client.ListDirectory(folder).Where(f => f.Name != "." && f.Name != "..")
                 .Select(ToFileConstruct).ToList();
         }
 
