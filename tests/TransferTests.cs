@@ -74,6 +74,25 @@ namespace AutoMate.Plugins.Ftp.Tests
             Assert.Equal("mine", File.ReadAllText(Local + "/a.txt"));
         }
 
+        [Theory]
+        [InlineData(ConnectionType.Ftp)]
+        [InlineData(ConnectionType.SFPT_OverSSH)]
+        public void DoNotTransferLeavesATargetThatIsAlreadyThereAndTransfersTheRest(ConnectionType type)
+        {
+            Write(Local, "a.txt", "b.txt");
+            File.WriteAllText(Write(OnServer(Remote), "a.txt") + "/a.txt", "theirs");
+            Open(type);
+            Run<UploadActivity>(new UploadFileBinder { RLocalFiles = Local + "/*.txt", RRemoteFiles = Remote + "/", TransferOption = TransferOptions.DoNotTransfer });
+            Assert.Equal("theirs", File.ReadAllText(OnServer(Remote + "/a.txt")));
+            Assert.Equal("content of b.txt", File.ReadAllText(OnServer(Remote + "/b.txt")));
+
+            File.WriteAllText(Local + "/a.txt", "mine");
+            File.Delete(Local + "/b.txt");
+            Run<DownloadActivity>(new DownloadFileBinder { RRemoteFiles = Remote + "/*.txt", RLocalFiles = Local + "/", TransferOption = TransferOptions.DoNotTransfer });
+            Assert.Equal("mine", File.ReadAllText(Local + "/a.txt"));
+            Assert.Equal("content of b.txt", File.ReadAllText(Local + "/b.txt"));
+        }
+
         [Fact]
         public void AValidatedUploadComparesTheServersCrcWithTheLocalOne()
         {

@@ -259,7 +259,8 @@ namespace AutoMate.Plugins.Ftp.Core
         public override void Upload(string localFile, string remoteFile, string mode, TransferOptions option)
         {
             SetMode(mode);
-            var exists = option == TransferOptions.ResumeDownload ? FtpRemoteExists.Resume : FtpRemoteExists.Overwrite;
+            var exists = option == TransferOptions.ResumeDownload ? FtpRemoteExists.Resume
+                : option == TransferOptions.DoNotTransfer ? FtpRemoteExists.Skip : FtpRemoteExists.Overwrite;
             if (client.UploadFile(localFile, remoteFile, exists, true) == FtpStatus.Failed)
                 throw new FtpException("The upload of " + localFile + " failed.");
         }
@@ -267,7 +268,8 @@ namespace AutoMate.Plugins.Ftp.Core
         public override void Download(string remoteFile, string localFile, string mode, TransferOptions option)
         {
             SetMode(mode);
-            var exists = option == TransferOptions.ResumeDownload ? FtpLocalExists.Resume : FtpLocalExists.Overwrite;
+            var exists = option == TransferOptions.ResumeDownload ? FtpLocalExists.Resume
+                : option == TransferOptions.DoNotTransfer ? FtpLocalExists.Skip : FtpLocalExists.Overwrite;
             if (client.DownloadFile(localFile, remoteFile, exists) == FtpStatus.Failed)
                 throw new FtpException("The download of " + remoteFile + " failed.");
         }

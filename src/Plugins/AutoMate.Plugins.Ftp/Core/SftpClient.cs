@@ -248,6 +248,7 @@ namespace AutoMate.Plugins.Ftp.Core
         {
             var remote = Resolve(remoteFile);
             AppendLog("PUT " + localFile + " " + remote);
+            if (option == TransferOptions.DoNotTransfer && client.Exists(remote)) return;
             using (var source = File.OpenRead(localFile))
             {
                 if (option == TransferOptions.ResumeDownload && client.Exists(remote))
@@ -270,6 +271,7 @@ namespace AutoMate.Plugins.Ftp.Core
         {
             var remote = Resolve(remoteFile);
             AppendLog("GET " + remote + " " + localFile);
+            if (option == TransferOptions.DoNotTransfer && File.Exists(localFile)) return;
             var resume = option == TransferOptions.ResumeDownload;
             using (var target = new FileStream(localFile, resume ? FileMode.Append : FileMode.Create, FileAccess.Write))
             using (var source = client.OpenRead(remote))
