@@ -29,6 +29,33 @@ namespace AutoMate.Plugins.Ftp.Tests
             Assert.Equal(2, Runtime.Action.Datasets["uploads"].Rows.Count);
         }
 
+        [Theory]
+        [InlineData(ConnectionType.FTPS_ExplicitSSL)]
+        [InlineData(ConnectionType.FTPS_ImplicitSSL)]
+        public void FtpsUploadsAndDownloadsOverTheEncryptedDataChannel(ConnectionType type)
+        {
+            Write(Local, "a.txt", "b.txt", "c.txt", "d.txt");
+            Open(type);
+            Run<UploadActivity>(new UploadFileBinder { RLocalFiles = Local + "/*.txt", RRemoteFiles = Remote + "/" });
+            Run<DownloadActivity>(new DownloadFileBinder { RRemoteFiles = Remote + "/*.txt", RLocalFiles = Local + "/down/" });
+            Assert.Equal("content of d.txt", File.ReadAllText(Local + "/down/d.txt"));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AnFtpsSessionWithItsCommandChannelClearedListsAndTransfers(bool byAdvancedCommand)
+        {
+            Write(Local, "a.txt");
+            var logon = Logon(ConnectionType.FTPS_ExplicitSSL);
+            logon.IsClearCommandChannel = !byAdvancedCommand;
+            Run<LogonActivity>(logon);
+            if (byAdvancedCommand) Run<AdvancedActivity>(new AdvancedBinder { FtpCommand = FtpCommand.SetConnectionToPrivate });
+            Run<UploadActivity>(new UploadFileBinder { RLocalFiles = Local + "/a.txt", RRemoteFiles = Remote + "/" });
+            Run<DownloadActivity>(new DownloadFileBinder { RRemoteFiles = Remote + "/*.txt", RLocalFiles = Local + "/down/" });
+            Assert.Equal("content of a.txt", File.ReadAllText(Local + "/down/a.txt"));
+        }
+
         [Fact]
         public void UploadOnItsOwnConnectionLogsOffAfterwards()
         {

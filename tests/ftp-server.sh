@@ -62,7 +62,8 @@ LoadModule mod_sftp.c
   DigestEngine on
 </Global>
 TLSEngine on
-TLSProtocol TLSv1.2 TLSv1.3
+# TLS 1.2 only: ProFTPD loses uploads on TLS 1.3 data connections (426, "unexpected eof while reading").
+TLSProtocol TLSv1.2
 TLSRSACertificateFile $dir/cert.pem
 TLSRSACertificateKeyFile $dir/key.pem
 TLSOptions NoSessionReuseRequired
@@ -71,7 +72,7 @@ TLSVerifyClient off
 <VirtualHost 127.0.0.1>
   Port $implicit_port
   TLSEngine on
-  TLSProtocol TLSv1.2 TLSv1.3
+  TLSProtocol TLSv1.2
   TLSRSACertificateFile $dir/cert.pem
   TLSRSACertificateKeyFile $dir/key.pem
   TLSOptions UseImplicitSSL NoSessionReuseRequired

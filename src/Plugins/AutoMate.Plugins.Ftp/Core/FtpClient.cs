@@ -38,7 +38,8 @@ namespace AutoMate.Plugins.Ftp.Core
                 : Server.ConnectionType == ConnectionType.FTPS_ImplicitSSL ? FtpEncryptionMode.Implicit : FtpEncryptionMode.None;
             config.DataConnectionType = Server.PassiveMode ? FtpDataConnectionType.AutoPassive : FtpDataConnectionType.AutoActive;
             config.ConnectTimeout = config.ReadTimeout = config.DataConnectionConnectTimeout = config.DataConnectionReadTimeout = Server.Timeout;
-            config.DataConnectionEncryption = Server.EncryptDataChannel;
+            // FluentFTP encrypts the data connections only while the command channel is encrypted: after CCC both go in clear.
+            config.DataConnectionEncryption = Server.EncryptDataChannel && !Server.ClearCommandChannel;
             config.ValidateAnyCertificate = Server.IgnoreServerCertificate;
             config.SslProtocols = Server.SSLProtocolVersion;
             config.EncryptAuthenticationOnly = Server.ClearCommandChannel;
@@ -80,7 +81,7 @@ namespace AutoMate.Plugins.Ftp.Core
         private FluentClient CreateClient()
         {
             var proxy = Server.Proxy;
-            if (proxy == null || string.IsNullOrEmpty(proxy.Server)) return new FluentClient();
+            if (proxy == null || string.IsNullOrEmpty(proxy.Server)) return new ClearChannelClient();
             var profile = new FtpProxyProfile
             {
                 ProxyHost = proxy.Server,
@@ -95,7 +96,34 @@ namespace AutoMate.Plugins.Ftp.Core
                 case ProxyType.HTTP: return new FtpClientHttp11Proxy(profile);
                 case ProxyType.SOCKS4: return new FtpClientSocks4Proxy(profile);
                 case ProxyType.SOCKS5: return new FtpClientSocks5Proxy(profile);
-                default: return new FluentClient();
+                default: return new ClearChannelClient();
+            }
+        }
+
+        /// <summary>
+        ///     FluentFTP's client, sending CCC itself after login when Config.EncryptAuthenticationOnly is set: it reads the
+        ///     server's TLS close_notify before it goes on in clear, so that the alert is not read as part of the next reply.
+        /// </summary>
+        private class ClearChannelClient : FluentClient
+        {
+            public override void Connect(bool reConnect)
+            {
+                var clear = Config.EncryptAuthenticationOnly;
+                Config.EncryptAuthenticationOnly = false;
+                try
+                {
+                    base.Connect(reConnect);
+                }
+                finally
+                {
+                    Config.EncryptAuthenticationOnly = clear;
+                }
+                if (!clear || !m_stream.IsEncrypted) return;
+                var reply = Execute("CCC");
+                if (!reply.Success) throw new FtpCommandException(reply);
+                m_stream.Read(new byte[1], 0, 1);
+                m_stream.DeActivateEncryptionAsync().AsTask().Wait();
+                Config.EncryptionMode = FtpEncryptionMode.None;
             }
         }
 
@@ -123,12 +151,13 @@ namespace AutoMate.Plugins.Ftp.Core
         }
 
         /// <summary>
-        ///     Reconnects with the command channel cleared after login (FluentFTP sends CCC only then), in the same folder.
+        ///     Reconnects with the command channel cleared after login (CCC is sent only then), in the same folder.
         /// </summary>
         public override void SetCCC()
         {
             var folder = client.GetWorkingDirectory();
             client.Config.EncryptAuthenticationOnly = true;
+            client.Config.DataConnectionEncryption = false;
             client.Disconnect();
             client.Connect();
             client.SetWorkingDirectory(folder);
