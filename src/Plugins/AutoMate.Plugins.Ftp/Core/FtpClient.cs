@@ -121,7 +121,7 @@ namespace AutoMate.Plugins.Ftp.Core
                 if (!clear || !m_stream.IsEncrypted) return;
                 var reply = Execute("CCC");
                 if (!reply.Success) throw new FtpCommandException(reply);
-                m_stream.Read(new byte[1], 0, 1);
+                m_stream.Read(new byte[1], 0, 1); // SslStream ends at the close_notify and reads nothing
                 m_stream.DeActivateEncryptionAsync().AsTask().Wait();
                 Config.EncryptionMode = FtpEncryptionMode.None;
             }
