@@ -44,6 +44,9 @@ namespace AutoMate.Plugins.Runtime
         public Dictionary<string, object> Variables { get; } = new Dictionary<string, object>();
         public Dictionary<string, DataSet> Datasets { get; } = new Dictionary<string, DataSet>();
         public List<string> LogLines { get; } = new List<string>();
+
+        /// <summary>When set, an error that a step muffles goes into the log and the step goes on, as in a task set to continue on error.</summary>
+        public bool ContinueOnError { get; set; }
     }
 
     /// <summary>
@@ -90,11 +93,18 @@ namespace AutoMate.Plugins.Runtime
         }
 
         /// <summary>
-        ///     Runs the delegate; its error ends the step, as the host does by default.
+        ///     Runs the delegate; its error ends the step, as the host does by default, or is logged when the task continues on error.
         /// </summary>
         public void Muffle(System.Action action)
         {
-            action();
+            try
+            {
+                action();
+            }
+            catch (AutoMateException e) when (Action.ContinueOnError)
+            {
+                Log(e.Message);
+            }
         }
 
         public void UpdateVariable(string name, object value)

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
 using AutoMate.Plugins.Ftp.Actions;
 using AutoMate.Plugins.Ftp.Activities.Ftp;
 using AutoMate.Plugins.Ftp.Binders.Ftp;
@@ -116,5 +118,9 @@ namespace AutoMate.Plugins.Ftp.Tests
         }
 
         protected static ActivityException Fails(Action step) => Assert.Throws<ActivityException>(step);
+
+        /// <summary>The connections open on this machine to a port of the server.</summary>
+        protected static int Connections(int port) => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+            .Count(c => c.RemoteEndPoint.Port == port && c.State == TcpState.Established);
     }
 }

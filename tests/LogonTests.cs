@@ -36,9 +36,11 @@ namespace AutoMate.Plugins.Ftp.Tests
         {
             var binder = Logon(type);
             binder.ServerPassword = "wrong";
+            var connections = Connections(binder.RPort);
             var error = Fails(() => Run<LogonActivity>(binder));
             Assert.Equal(FtpErrors.UnAuthorized, error.Error);
             Assert.Equal(R.ErrorUnAuthorized, error.Message);
+            Assert.Equal(connections, Connections(binder.RPort));
         }
 
         [Fact]
@@ -77,6 +79,11 @@ namespace AutoMate.Plugins.Ftp.Tests
             binder.SessionName = "again";
             Run<LogonActivity>(binder, "again");
             Assert.Equal(2, Runtime.Action.Sessions.Count);
+
+            File.WriteAllText(InfoManager.GetSftpHostKeyFilePath(), "127.0.0.1|2222|SHA256:another" + System.Environment.NewLine);
+            binder.SftpHostKeyValidateOptions = SftpHostKeyValidateOptions.AddToList;
+            binder.SessionName = "changed";
+            Assert.Equal(FtpErrors.ValidateSftpHostKeyFailed, Fails(() => Run<LogonActivity>(binder, "changed")).Error);
         }
 
         [Fact]

@@ -30,11 +30,14 @@ namespace AutoMate.Plugins.Ftp.Tests
             Assert.True(Directory.Exists(Local + "/out/sub"));
         }
 
-        [Fact]
-        public void UploadNamesCreateTheRemoteFolderOfTheStructure()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void UploadNamesCreateTheRemoteFolderOfTheStructure(bool fromTheRoot)
         {
             var session = Open();
-            var output = RuntimeUtilities.GenerateOutputFileNameForUpload(Local + "/*.txt", Local + "/sub/a.txt", Remote + "/up/", true, session);
+            var local = fromTheRoot ? "" : Local;
+            var output = RuntimeUtilities.GenerateOutputFileNameForUpload(local + "/*.txt", local + "/sub/a.txt", Remote + "/up/", true, session);
             Assert.Equal(Remote + "/up/sub/a.txt", output);
             Assert.True(Directory.Exists(OnServer(Remote + "/up/sub")));
         }

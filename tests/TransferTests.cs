@@ -42,30 +42,45 @@ namespace AutoMate.Plugins.Ftp.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void AnFtpsSessionWithItsCommandChannelClearedListsAndTransfers(bool byAdvancedCommand)
+        [InlineData(true, false)]
+        [InlineData(false, true)]
+        [InlineData(true, true)]
+        public void AnFtpsSessionWithItsCommandChannelClearedListsAndTransfers(bool atLogon, bool byAdvancedCommand)
         {
             Write(Local, "a.txt");
             var logon = Logon(ConnectionType.FTPS_ExplicitSSL);
-            logon.IsClearCommandChannel = !byAdvancedCommand;
+            logon.IsClearCommandChannel = atLogon;
             Run<LogonActivity>(logon);
-            if (byAdvancedCommand) Run<AdvancedActivity>(new AdvancedBinder { FtpCommand = FtpCommand.SetConnectionToPrivate });
+            if (byAdvancedCommand)
+            {
+                Run<AdvancedActivity>(new AdvancedBinder { FtpCommand = FtpCommand.SetConnectionToPrivate });
+                Assert.Contains("Command:  AUTH TLS", Session().Server.LogOptions.LogCommunication);
+            }
             Run<UploadActivity>(new UploadFileBinder { RLocalFiles = Local + "/a.txt", RRemoteFiles = Remote + "/" });
             Run<DownloadActivity>(new DownloadFileBinder { RRemoteFiles = Remote + "/*.txt", RLocalFiles = Local + "/down/" });
             Assert.Equal("content of a.txt", File.ReadAllText(Local + "/down/a.txt"));
         }
 
-        [Fact]
-        public void UploadOnItsOwnConnectionLogsOffAfterwards()
+        [Theory]
+        [InlineData(false, false)]
+        [InlineData(false, true)]
+        [InlineData(true, true)]
+        public void ATransferOnItsOwnConnectionLogsOffAfterwards(bool download, bool fails)
         {
             Write(Local, "a.txt");
-            var binder = new UploadFileBinder { RLocalFiles = Local + "/a.txt", RRemoteFiles = Remote + "/" };
+            Write(OnServer(Remote), "a.txt");
+            SessionBinder binder = download
+                ? new DownloadFileBinder { RRemoteFiles = Remote + "/a.txt", RLocalFiles = Local + "/", TransferOption = TransferOptions.ErrorIfExist }
+                : new UploadFileBinder { RLocalFiles = Local + (fails ? "/missing" : "") + "/a.txt", RRemoteFiles = Remote + "/up/" };
             var logon = Logon();
             foreach (var property in typeof(SessionBinder).GetProperties()) property.SetValue(binder, property.GetValue(logon));
-            Run<UploadActivity>(binder, null);
-            Assert.True(File.Exists(OnServer(Remote + "/a.txt")));
+            var connections = Connections(2121);
+            System.Action step = download ? () => Run<DownloadActivity>(binder, null) : () => Run<UploadActivity>(binder, null);
+            if (fails) Fails(step);
+            else step();
+            Assert.Equal(!fails, File.Exists(OnServer(Remote + "/up/a.txt")));
             Assert.Empty(Runtime.Action.Sessions);
+            Assert.Equal(connections, Connections(2121));
         }
 
         [Theory]
@@ -184,6 +199,26 @@ namespace AutoMate.Plugins.Ftp.Tests
             }, "source");
             Assert.Equal("content of b.txt", File.ReadAllText(OnServer(Remote + "/copy/b.txt")));
             Assert.All(Runtime.Action.Datasets["fxp"].Rows, row => Assert.Equal(true, row[4]));
+        }
+    
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void FxpWithItsErrorsMuffledLeavesTheFilesThatItsOverwriteRulesSkip(bool onlyIfAtDestination)
+        {
+            Write(OnServer(Remote), "a.txt", onlyIfAtDestination ? "copy/b.txt" : "copy/a.txt");
+            Open(ConnectionType.Ftp, "source");
+            Open(ConnectionType.Ftp, "target");
+            Runtime.Action.ContinueOnError = true;
+            Run<FxpActivity>(new FxpBinder
+            {
+                RDestinationSession = "target", RSourceServerFiles = Remote + "/a.txt", RDestServerFiles = Remote + "/copy/",
+                OverwriteIfExist = onlyIfAtDestination, OverwriteIfAtDestination = onlyIfAtDestination, Dataset = "fxp"
+            }, "source");
+            Assert.Equal(!onlyIfAtDestination, File.Exists(OnServer(Remote + "/copy/a.txt")));
+            if (!onlyIfAtDestination) Assert.Equal("content of copy/a.txt", File.ReadAllText(OnServer(Remote + "/copy/a.txt")));
+            Assert.Equal(false, Runtime.Action.Datasets["fxp"].Rows[0][4]);
         }
     }
 }

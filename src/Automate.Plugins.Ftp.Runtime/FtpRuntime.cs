@@ -182,7 +182,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
                 }
                 ftp.Login();
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is ActivityException))
             {
                 GetFtpException(ex);
             }
@@ -190,7 +190,15 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
             {
                 LogonLog(ftp.Server.LogOptions); 
             }
-            CheckSftpHostKey(server);
+            try
+            {
+                CheckSftpHostKey(server);
+            }
+            catch
+            {
+                ftp.Logoff();
+                throw;
+            }
             return ftp;
         }
 

@@ -47,9 +47,9 @@ namespace AutoMate.Plugins.Ftp.Runtime
 					if(ipath.IndexOf('|')>0)
 						ipath = ipath.Substring(0, ipath.IndexOf('|'));
 
-					string rootDir = Path.GetDirectoryName(ipath);
+					string rootDir = Path.GetDirectoryName(ipath).TrimEnd(Path.DirectorySeparatorChar);
 					string subPath = Path.GetDirectoryName(inputFilePath);
-					subPath = subPath.Replace(rootDir, string.Empty);
+					if (subPath.StartsWith(rootDir)) subPath = subPath.Substring(rootDir.Length);
 					outputDir = outputDir + subPath;
 				}
 

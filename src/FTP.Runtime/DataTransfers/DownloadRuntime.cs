@@ -241,11 +241,6 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 				if ( filesCount == 0 )
 					Muffle(() => { throw new ActivityException(FtpErrors.NoFilesDownloaded, R.ErrorNoFilesWereDownloaded); });
 
-                if ( binder.PreserveDateTime && ftp.Server.IsSftp )
-                    ftp.AdjustFileTimes(false);
-
-				ReleaseFtpSession( ftp, isnewconnect );
-
 				Progress = 90;
 
 			}
@@ -264,9 +259,16 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 			}
 			finally
 			{
-                /* Write log */
                 if ( ftp != null )
+                {
+                    if ( binder.PreserveDateTime && ftp.Server.IsSftp )
+                        ftp.AdjustFileTimes(false);
+
+                    ReleaseFtpSession( ftp, isnewconnect );
+
+                    /* Write log */
                     WriteLog( ftp.Server.LogOptions );
+                }
             }
 		}
 

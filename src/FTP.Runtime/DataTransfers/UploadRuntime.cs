@@ -243,12 +243,6 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 				if ( filesCount == 0 )
 					Muffle(() => { throw new ActivityException(FtpErrors.NoFilesUploaded, R.ErrorNoFilesWereUploaded); });
 
-                if (binder.PreserveDateTime && ftp.Server.IsSftp)
-                    ftp.AdjustFileTimes(false);
-
-                // Close Ftp session
-				ReleaseFtpSession( ftp, isnewconnect );
-				
 				Progress = 90;
 
 			}
@@ -267,9 +261,17 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 			}
 			finally
 			{
-				/* Write log */
 				if( ftp != null )
-                    WriteLog( ftp.Server.LogOptions );
+				{
+					if (binder.PreserveDateTime && ftp.Server.IsSftp)
+						ftp.AdjustFileTimes(false);
+
+					// Close Ftp session
+					ReleaseFtpSession( ftp, isnewconnect );
+
+					/* Write log */
+					WriteLog( ftp.Server.LogOptions );
+				}
 			}
 			  
 		}

@@ -109,7 +109,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
                     msg = ex.InnerException.Message;
                 }
 
-                throw new ActivityException(FtpErrors.RenameFailed, R.ErrorFtpFailed_f, msg);
+                throw new ActivityException(FtpErrors.DeleteFileFailed, R.ErrorFtpFailed_f, msg);
             }
             finally
             {

@@ -20,6 +20,7 @@ namespace AutoMate.Plugins.Ftp.Actions
         CreateFolderFailed,
         RemoveFolderFailed,
         RenameFailed,
+        DeleteFileFailed,
         DownloadFileFailed,
         RemoteFileDirectoryIsEmptyOrDoesNotExist,
         ExistingFile,

@@ -57,6 +57,7 @@ namespace AutoMate.Plugins.Ftp.Core
             }
             catch (Exception e)
             {
+                client.Dispose();
                 throw LoginError(e is IOException ? Probe() ?? e : e, e is FtpAuthenticationException auth && auth.CompletionCode == "530");
             }
             Server.RootDirectory = client.GetWorkingDirectory();
@@ -106,8 +107,12 @@ namespace AutoMate.Plugins.Ftp.Core
         /// </summary>
         private class ClearChannelClient : FluentClient
         {
+            /// <summary>The encryption that CCC turned off: a new connection logs on with it again.</summary>
+            private FtpEncryptionMode? clearedEncryption;
+
             public override void Connect(bool reConnect)
             {
+                if (clearedEncryption.HasValue) Config.EncryptionMode = clearedEncryption.Value;
                 var clear = Config.EncryptAuthenticationOnly;
                 Config.EncryptAuthenticationOnly = false;
                 try
@@ -123,6 +128,7 @@ namespace AutoMate.Plugins.Ftp.Core
                 if (!reply.Success) throw new FtpCommandException(reply);
                 m_stream.Read(new byte[1], 0, 1); // SslStream ends at the close_notify and reads nothing
                 m_stream.DeActivateEncryptionAsync().AsTask().Wait();
+                clearedEncryption = Config.EncryptionMode;
                 Config.EncryptionMode = FtpEncryptionMode.None;
             }
         }

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using AutoMate.Plugins.Ftp.Actions;
 using AutoMate.Plugins.Ftp.Constructs;
+using AutoMate.Plugins.Runtime;
+using AutoMate.Resources.Plugins.Ftp;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 using Renci.SshNet.Sftp;
@@ -47,10 +49,11 @@ namespace AutoMate.Plugins.Ftp.Core
                 Narrow(info.HostKeyAlgorithms, Server.SftpPublicKeyAlgorithms);
             }
             client = new SshSftpClient(info);
+            var trusted = true;
             client.HostKeyReceived += (sender, e) =>
             {
                 Server.ServerKey = e.FingerPrintSHA256;
-                e.CanTrust = true;
+                e.CanTrust = trusted = IsTrustedHostKey();
             };
             try
             {
@@ -58,10 +61,25 @@ namespace AutoMate.Plugins.Ftp.Core
             }
             catch (Exception e)
             {
+                if (!trusted) throw new ActivityException(FtpErrors.ValidateSftpHostKeyFailed, R.ErrorValidateSftpHostKey);
                 throw LoginError(e, e is SshAuthenticationException);
             }
             Server.RootDirectory = Server.CurrentDirectory = client.WorkingDirectory;
             AppendLog($"Connected to {Server.Host}:{Server.Port} as {Server.Username}; host key {Server.ServerKey}");
+        }
+
+        /// <summary>
+        ///     Whether to log on to a server with the host key it showed: always when host keys are ignored; else when the
+        ///     known-keys file holds the key for the host and port, or holds no key for them and new keys go into the list.
+        /// </summary>
+        private bool IsTrustedHostKey()
+        {
+            if (Server.HostKey != SftpHostKey.UseCustom) return true;
+            var path = InfoManager.GetSftpHostKeyFilePath();
+            var known = File.Exists(path) ? File.ReadAllLines(path) : Array.Empty<string>();
+            var host = $"{Server.Host}|{Server.Port}|";
+            return known.Contains(host + Server.ServerKey)
+                || Server.ValidationOptions == SftpHostKeyValidateOptions.AddToList && !known.Any(line => line.StartsWith(host));
         }
 
         /// <summary>Keeps only the algorithms of a comma-separated list, when the list names any.</summary>

@@ -136,11 +136,12 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
                             }
                         }
 
-                        sourceSession.UploadToAnotherServer(fileConstruct.FullName, fileConstruct.OutputFileName, binder.TransferMode.ToString(), destSession.GetRawFtp());
+                        if (fileConstruct.Result)
+                            sourceSession.UploadToAnotherServer(fileConstruct.FullName, fileConstruct.OutputFileName, binder.TransferMode.ToString(), destSession.GetRawFtp());
 
                         #region Validate checksum and Create data row
 
-                        if (binder.ValidateChecksum)
+                        if (binder.ValidateChecksum && fileConstruct.Result)
                         {
                             string destFileChecksum = destSession.GetFileChecksum(fileConstruct.OutputFileName, binder.ChecksumMode.ToString());
 
@@ -148,7 +149,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
                             {
                                 destFileChecksum = destFileChecksum.ToUpper();
 
-                                if (!sourceFileChecksum.Equals(destFileChecksum))
+                                if (!string.IsNullOrEmpty(sourceFileChecksum) && !sourceFileChecksum.Equals(destFileChecksum))
                                 {
                                     fileConstruct.Result = false;
                                     fileConstruct.Error = ResourcePlugins.R.ErrorChecksumFailed;
