@@ -200,7 +200,6 @@ namespace AutoMate.Plugins.Ftp.Tests
             Assert.Equal("content of b.txt", File.ReadAllText(OnServer(Remote + "/copy/b.txt")));
             Assert.All(Runtime.Action.Datasets["fxp"].Rows, row => Assert.Equal(true, row[4]));
         }
-    
 
         [Theory]
         [InlineData(false)]
