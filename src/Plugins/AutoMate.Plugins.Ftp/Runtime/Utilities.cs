@@ -225,7 +225,7 @@ namespace AutoMate.Plugins.Ftp.Runtime
 			return outputFilePath;
 		}
 
-		public static string GenerateOutputFileNameForFEX(string inputPath, string inputFilePath, string outputPath,
+		public static string GenerateOutputFileNameForFxp(string inputPath, string inputFilePath, string outputPath,
 			bool preserveFolderStructure, FtpBase ftpClient)
 		{
 			string outputFilePath = string.Empty;

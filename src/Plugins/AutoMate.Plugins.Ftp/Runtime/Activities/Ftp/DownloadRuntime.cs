@@ -160,8 +160,8 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 								{
 									if (System.IO.File.Exists(fileConstruct.OutputFileName))
 									{
-										var remoteinfo = new System.IO.FileInfo(fileConstruct.OutputFileName);
-										var localDateTime = FileConstruct.GetFtpServerDateTime(remoteinfo.LastWriteTimeUtc,
+										var localInfo = new System.IO.FileInfo(fileConstruct.OutputFileName);
+										var localDateTime = FileConstruct.GetFtpServerDateTime(localInfo.LastWriteTimeUtc,
 																						   ftp.Server.IsSftp,
 																						   binder.TimeZone);
 										var compare = fileConstruct.ModifiedDate.CompareTo(localDateTime);

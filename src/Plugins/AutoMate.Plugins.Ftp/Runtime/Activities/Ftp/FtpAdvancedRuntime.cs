@@ -196,16 +196,16 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
                     Regex sep = new Regex(seperator);
                     string serverfilename = string.Empty;
                     string localfilename = string.Empty;
-                    string[] splitskill = sep.Split(parameters);
-                    if (splitskill.Length == 2)
+                    string[] arguments = sep.Split(parameters);
+                    if (arguments.Length == 2)
                     {
-                        serverfilename = splitskill[0];
-                        localfilename = splitskill[1];
+                        serverfilename = arguments[0];
+                        localfilename = arguments[1];
                     }
                     else
                     {
-                        serverfilename = splitskill[0];
-                        localfilename = Environment.CurrentDirectory + Path.DirectorySeparatorChar + Utilities.GetFileName(splitskill[0]);
+                        serverfilename = arguments[0];
+                        localfilename = Environment.CurrentDirectory + Path.DirectorySeparatorChar + Utilities.GetFileName(arguments[0]);
                     }
 
                     if (transferOption == TransferOptions.DoNotTransfer)
@@ -284,15 +284,15 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
                     Regex sep = new Regex(seperator);
                     string localfilename = string.Empty;
                     string serverfilename = string.Empty;
-                    string[] splitskill = sep.Split(parameters);
-                    if (splitskill.Length == 2)
+                    string[] arguments = sep.Split(parameters);
+                    if (arguments.Length == 2)
                     {
-                        localfilename = splitskill[0];
-                        serverfilename = splitskill[1];
+                        localfilename = arguments[0];
+                        serverfilename = arguments[1];
                     }
                     else
                     {
-                        localfilename = splitskill[0];
+                        localfilename = arguments[0];
                         serverfilename = Utilities.GetFileName(localfilename);
 
                         if (session.Server.IsSftp)
@@ -361,11 +361,11 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 
                     string seperator = @""" """;
                     Regex sep = new Regex(seperator);
-                    string[] splitskill = sep.Split(parameters);
-                    if (splitskill.Length == 2)
+                    string[] arguments = sep.Split(parameters);
+                    if (arguments.Length == 2)
                     {
-                        string origfilename = splitskill[0];
-                        string newfilename = splitskill[1];
+                        string origfilename = arguments[0];
+                        string newfilename = arguments[1];
 
                         if (session.Server.IsSftp)
                         {
@@ -382,15 +382,15 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
                 {
                     parameters = parameters.Trim('\"');
 
-                    string newfilename = parameters;
+                    string filename = parameters;
 
                     if (session.Server.IsSftp)
                     {
                         // We need full path in SFTP
-                        newfilename = Utilities.GetProperFtpPath(session, newfilename);
+                        filename = Utilities.GetProperFtpPath(session, filename);
                     }
 
-                    session.DeleteFiles(newfilename);
+                    session.DeleteFiles(filename);
 
                 }
                 else if (command == FtpCommand.DeleteFiles)
@@ -446,24 +446,24 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
                 }
                 else if (command == FtpCommand.GetChecksum)
                 {
-                    string md5hash = string.Empty;
+                    string checksum = string.Empty;
                     parameters = parameters.Trim('\"');
                     string seperator = @""" """;
                     Regex sep = new Regex(seperator);
-                    string[] splitskill = sep.Split(parameters);
-                    if (splitskill.Length == 2)
+                    string[] arguments = sep.Split(parameters);
+                    if (arguments.Length == 2)
                     {
-                        string remoteFileName = splitskill[0];
+                        string remoteFileName = arguments[0];
                         if (session.Server.IsSftp)
                         {
                             // We need full path in SFTP
                             remoteFileName = Utilities.GetProperFtpPath(session, remoteFileName);
                         }
 
-                        md5hash = session.GetFileChecksum(remoteFileName, splitskill[1]);
-                        session.Server.LogOptions.Response = md5hash.ToUpper();
+                        checksum = session.GetFileChecksum(remoteFileName, arguments[1]);
+                        session.Server.LogOptions.Response = checksum.ToUpper();
 
-                        if (string.IsNullOrEmpty(md5hash))
+                        if (string.IsNullOrEmpty(checksum))
                         {
                             throw new ActivityException(FtpErrors.ChecksumNotSupported, ResourcePlugins.R.ErrorChecksumNotSupported);
                         }

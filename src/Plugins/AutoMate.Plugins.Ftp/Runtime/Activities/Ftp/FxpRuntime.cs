@@ -87,7 +87,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
                             Progress += 1;
 
                         fileConstruct.Result = true;
-                        fileConstruct.OutputFileName = Utilities.GenerateOutputFileNameForFEX(sourcePath, fileConstruct.FullName, destPath, binder.PreserveFolderStructure, destSession);
+                        fileConstruct.OutputFileName = Utilities.GenerateOutputFileNameForFxp(sourcePath, fileConstruct.FullName, destPath, binder.PreserveFolderStructure, destSession);
 
                         this.Log(ResourcePlugins.R.ActivityRunningFtpFxp, fileConstruct.FullName, fileConstruct.OutputFileName);
 
@@ -123,9 +123,9 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
                         {
                             if (binder.OverwriteIfAtDestination)
                             {
-                                bool fileNotExist = destSession.FileExist(fileConstruct.OutputFileName);
+                                bool fileExistAtDestination = destSession.FileExist(fileConstruct.OutputFileName);
 
-                                if (!fileNotExist)
+                                if (!fileExistAtDestination)
                                 {
                                     fileConstruct.Result = false;
                                     fileConstruct.Error = string.Format(ResourcePlugins.R.ErrorFileNotExistAtDestination_f, fileConstruct.OutputFileName);

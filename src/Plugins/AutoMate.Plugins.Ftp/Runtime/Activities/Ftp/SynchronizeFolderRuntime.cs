@@ -83,9 +83,9 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 							BothFileandFolder = true
 						};
 
-						List<FileConstruct> listLocal = ftp.GetRemoteFileList(deletefolder, filter);
+						List<FileConstruct> remoteFiles = ftp.GetRemoteFileList(deletefolder, filter);
 
-						foreach (FileConstruct file in listLocal)
+						foreach (FileConstruct file in remoteFiles)
 						{
 							Log(file.FullName);
 							if (file.IsDirectory)
