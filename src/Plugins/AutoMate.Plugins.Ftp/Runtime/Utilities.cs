@@ -12,8 +12,7 @@ namespace AutoMate.Plugins.Ftp.Runtime
 	{
 		public static string GetDirectoryName(string fullPath)
 		{
-			int lastIndex;
-			lastIndex = fullPath.LastIndexOf(Path.AltDirectorySeparatorChar);
+			int lastIndex = fullPath.LastIndexOf(Path.AltDirectorySeparatorChar);
 			if (lastIndex == 0)
 			{
 				return fullPath.Substring(0, 1);

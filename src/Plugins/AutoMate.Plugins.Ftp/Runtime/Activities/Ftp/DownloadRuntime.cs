@@ -208,9 +208,8 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 
 								if ( binder.ValidateChecksum )
 								{
-									ChecksumTypes ChecksumMode = binder.ChecksumMode;
 									String localChecksum = FileChecksum.GetFileChecksum(
-										fileConstruct.OutputFileName, ChecksumMode);
+										fileConstruct.OutputFileName, binder.ChecksumMode);
 									if ( !remoteChecksum.Equals(localChecksum) )
 									{
 										fileConstruct.Result = false;

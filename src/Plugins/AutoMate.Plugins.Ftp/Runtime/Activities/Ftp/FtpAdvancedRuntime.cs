@@ -165,7 +165,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 
                     if (!string.IsNullOrEmpty(dataSetName))
                     {
-                        DataSet ds = new DataSet(new string[] { "FTPFileName", "FTPFileSize", "FTPFileDate", "FTPFileType", "FTPAttribute" });
+                        DataSet ds = new DataSet("FTPFileName", "FTPFileSize", "FTPFileDate", "FTPFileType", "FTPAttribute");
 
                         foreach (FileConstruct file in files)
                         {

@@ -41,7 +41,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
                 ftpServer.Password = "guest@127.0.0.1";
             }
 
-            ftpServer.Port = p.GetInt("PORT", Convert.ToInt32("21"));
+            ftpServer.Port = p.GetInt("PORT", 21);
 
             var ftpType = p.GetEnum<ConnectionType>("TYPE", ConnectionType.Ftp, false);
             ftpServer.ConnectionType = ftpType;
@@ -80,7 +80,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
             }
             ftpServer.Timeout = to;
 
-            ftpServer.UploadBufferSize = p.GetInt("UPLOADBUFFERSIZE", Convert.ToInt32("65536"));
+            ftpServer.UploadBufferSize = p.GetInt("UPLOADBUFFERSIZE", 65536);
 
             if (p.Has("FTPOPTIONS"))
             {
@@ -155,7 +155,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
             else
             {
                 proxy.Server = p.GetString("PROXYSERVER");
-                proxy.Port = p.GetInt("PROXYPORT", Convert.ToInt32("1028"));
+                proxy.Port = p.GetInt("PROXYPORT", 1028);
                 if (p.Has("PROXYUSERNAME") && p.Has("PROXYPASSWORD"))
                 {
                     proxy.Username = p.GetString("PROXYUSERNAME");
@@ -291,32 +291,27 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 
             if (msg.Contains("login or password incorrect (530)") || msg.Contains("authentication type [4] failed") || msg.Contains("authentication type [2] failed") || msg.Contains("login incorrect (530)"))
             {
-                var aEx = new ActivityException(FtpErrors.UnAuthorized, R.ErrorUnAuthorized);
-                throw aEx;
+                throw new ActivityException(FtpErrors.UnAuthorized, R.ErrorUnAuthorized);
             }
 
             if (msg.Contains("no connection could be made because the target machine actively refused it"))
             {
-                var aEx = new ActivityException(FtpErrors.ConnectionRefused, R.ErrorConnectionRefuse);
-                throw aEx;
+                throw new ActivityException(FtpErrors.ConnectionRefused, R.ErrorConnectionRefuse);
             }
 
             if (msg.Contains("timeout exceeded") || msg.Contains("connection timed out"))
             {
-                var aEx = new ActivityException(FtpErrors.ConnectionTimedOut, R.ErrorConnectionTimeout);
-                throw aEx;
+                throw new ActivityException(FtpErrors.ConnectionTimedOut, R.ErrorConnectionTimeout);
             }
 
             if (msg.Contains("a connection attempt failed because the connected party did not properly respond after a period of time, or established connection failed because connected host has failed to respond") || msg.Contains("sftp component not connected"))
             {
-                var aEx = new ActivityException(FtpErrors.ConnectionInactiveOrFailed, R.ErrorCoundNotConnectToServer);
-                throw aEx;
+                throw new ActivityException(FtpErrors.ConnectionInactiveOrFailed, R.ErrorCoundNotConnectToServer);
             }
 
             if (msg.Contains("unable to resolve hostname"))
             {
-                var aEx = new ActivityException(FtpErrors.HostCanNotBeResolved, R.ErrorDNSLookupFailure);
-                throw aEx;
+                throw new ActivityException(FtpErrors.HostCanNotBeResolved, R.ErrorDNSLookupFailure);
             }
 
             throw new ActivityException(FtpErrors.FTPFailed, R.ErrorFtpFailed_f, e.Message);

@@ -77,7 +77,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
                 DataSet content = null;
 
                 if (!string.IsNullOrEmpty(dataSetName))
-                    content = new DataSet(new string[] { "SourceFileName", "SourceFileSize", "SourceFileDate", "DestinationFileName", "FXPResult", "Error" });
+                    content = new DataSet("SourceFileName", "SourceFileSize", "SourceFileDate", "DestinationFileName", "FXPResult", "Error");
 
                 foreach (FileConstruct fileConstruct in files)
                 {

@@ -186,9 +186,8 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 				List<string> finalProcessedFile = new List<string>();
 				if (direction != SynchronizationDirection.Upload)
 				{
-					foreach (FileConstruct file in syncRemoteFileList)
+					foreach (FileConstruct constructfile in syncRemoteFileList)
 					{
-						var constructfile = file;
 						constructfile.Result = true;
 						if (!IsTaskAborting)
 						{
@@ -219,7 +218,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 							else
 							{
 								constructfile.OutputFileName = AutoMate.Plugins.Ftp.Runtime.Utilities.GenerateOutputFileNameForDownload(filterRemote, constructfile.FullName, filterlocal, true);
-								Log(AutoMate.Resources.Plugins.Ftp.R.ActivityRunningFtpDownload, new object[] { constructfile.FullName, constructfile.OutputFileName });
+								Log(AutoMate.Resources.Plugins.Ftp.R.ActivityRunningFtpDownload, constructfile.FullName, constructfile.OutputFileName);
 								// get the hash value in case the activity specifies
 								string remoteChecksum = string.Empty;
 								if (binder.ValidateChecksum)
@@ -276,8 +275,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 									finalProcessedFile.Add(constructfile.OutputFileName);
 									if (binder.ValidateChecksum)
 									{
-										ChecksumTypes type = binder.ChecksumMode;
-										string localchecksume = FileChecksum.GetFileChecksum(constructfile.OutputFileName, type);
+										string localchecksume = FileChecksum.GetFileChecksum(constructfile.OutputFileName, binder.ChecksumMode);
 										if (!remoteChecksum.Equals(localchecksume))
 										{
 											constructfile.Result = false;
@@ -341,17 +339,16 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 							else
 							{
 								remotefile.OutputFileName = AutoMate.Plugins.Ftp.Runtime.Utilities.GenerateOutputFileNameForUpload(replacelocal, remotefile.FullName, replaceremote, true, ftp);
-								Log(AutoMate.Resources.Plugins.Ftp.R.ActivityRunningFtpUpload, new object[] { remotefile.FullName, remotefile.OutputFileName });
+								Log(AutoMate.Resources.Plugins.Ftp.R.ActivityRunningFtpUpload, remotefile.FullName, remotefile.OutputFileName);
 								// get file size and ModifiedDateTime
 								FileInfo fileInfo = new System.IO.FileInfo(remotefile.FullName);
-								remotefile.Size = fileInfo.Length; ;
+								remotefile.Size = fileInfo.Length;
 								remotefile.ModifiedDate = fileInfo.LastWriteTime;
 
 								string localchecksum = string.Empty;
 								if (binder.ValidateChecksum)
 								{
-									ChecksumTypes type = binder.ChecksumMode;
-									localchecksum = FileChecksum.GetFileChecksum(remotefile.FullName, type);
+									localchecksum = FileChecksum.GetFileChecksum(remotefile.FullName, binder.ChecksumMode);
 								}
 								if (finalProcessedFile.Contains(remotefile.FullName))
 								{

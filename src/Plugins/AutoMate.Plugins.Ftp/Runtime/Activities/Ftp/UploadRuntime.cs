@@ -109,8 +109,7 @@ namespace AutoMate.Plugins.Ftp.Runtime.Activities.Ftp
 							String localChecksum = String.Empty;
 							if ( binder.ValidateChecksum )
 							{
-								ChecksumTypes ChecksumMode = binder.ChecksumMode;
-								localChecksum = FileChecksum.GetFileChecksum(constructFile.FullName, ChecksumMode);
+								localChecksum = FileChecksum.GetFileChecksum(constructFile.FullName, binder.ChecksumMode);
 							}
 
 							if (!String.IsNullOrEmpty(dataset))
